@@ -204,16 +204,9 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get; private set; }
-        public int childCount => _children.Count;
 
         // World position, ignoring the parents' rotation and scale.
-        public Vector3 position
-        {
-            get => parent == null ? localPosition : parent.position + localPosition;
-            set => localPosition = parent == null ? value : value - parent.position;
-        }
-
-        public Transform GetChild(int index) => _children[index];
+        public Vector3 position => parent == null ? localPosition : parent.position + localPosition;
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
@@ -257,7 +250,6 @@ namespace UnityEngine
         public static Vector3 one => new Vector3(1f, 1f, 1f);
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
-        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);

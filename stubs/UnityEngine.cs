@@ -21,20 +21,21 @@ namespace UnityEngine
         public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
 
-        public static GameObject Instantiate(GameObject original, Transform parent = null) =>
-            Spawn(original, parent, original.transform.localPosition, original.transform.localRotation);
+        public static GameObject Instantiate(GameObject original, Transform parent = null) => Wake(original.Copy(parent));
 
-        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) =>
-            Spawn(original, null, position, rotation);
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
+        {
+            GameObject copy = original.Copy(null);
+            copy.transform.localPosition = position;
+            copy.transform.localRotation = rotation;
+            return Wake(copy);
+        }
 
         // The copy owns its plain serializable data; references to other objects and assets are kept.
         // It wakes as AddComponent does, when it is active in the hierarchy.
-        private static GameObject Spawn(GameObject original, Transform parent, Vector3 position, Quaternion rotation)
+        private static GameObject Wake(GameObject copy)
         {
-            GameObject copy = original.Copy(parent);
-            copy.name = original.name + "(Clone)";
-            copy.transform.localPosition = position;
-            copy.transform.localRotation = rotation;
+            copy.name += "(Clone)";
             foreach (Component component in copy.GetComponentsInChildren<Component>())
                 GameObject.Wake(component);
             return copy;
@@ -150,15 +151,12 @@ namespace UnityEngine
         {
             GameObject copy = new GameObject(name) { layer = layer, activeSelf = activeSelf };
             copy.transform.SetParent(parent, false);
+            copy.transform.localPosition = transform.localPosition;
+            copy.transform.localRotation = transform.localRotation;
             copy.transform.localScale = transform.localScale;
             foreach (Component component in _components.Where(c => !(c is Transform)))
                 CopyFields(component, copy.Attach((Component)Activator.CreateInstance(component.GetType(), true)), typeof(Component));
-            foreach (Transform child in transform)
-            {
-                GameObject childCopy = child.gameObject.Copy(copy.transform);
-                childCopy.transform.localPosition = child.localPosition;
-                childCopy.transform.localRotation = child.localRotation;
-            }
+            foreach (Transform child in transform) child.gameObject.Copy(copy.transform);
             return copy;
         }
 

@@ -812,12 +812,12 @@ namespace RidingCrop
 
             // Three references are tracked so that only a copy this method made is destroyed,
             // never the bundle's own clip.
-            AudioClip preparedClip = clip;
+            AudioClip bundleClip = clip;
             if (critical && _normalizeSlap.Value) clip = PrepareClip(clip);
-            AudioClip gained = clip;
+            AudioClip preparedClip = clip;
             clip = ApplyGain(clip, gain, prefabName);
             // The intermediate prepared copy is no longer needed once the gain made its own.
-            if (gained != preparedClip && clip != gained) UnityEngine.Object.Destroy(gained);
+            if (preparedClip != bundleClip && clip != preparedClip) UnityEngine.Object.Destroy(preparedClip);
 
             ZSFX[] effects = prefab.GetComponentsInChildren<ZSFX>(true);
             foreach (ZSFX effect in effects)

@@ -388,7 +388,7 @@ namespace RidingCrop
             // later crops reuse them.
             ApplySounds(shared);
 
-            Jotunn.Managers.ItemManager.Instance.AddItem(item);
+            ItemManager.Instance.AddItem(item);
             _items.Add(item);
 
             // Icon last: rendered from a bare copy of the crop's mesh. If the
@@ -519,7 +519,7 @@ namespace RidingCrop
                 bleed.Configure(damagePerSecond, BleedDurationSeconds);
                 bleed.m_name = "Bleeding";
                 bleed.m_tooltip = $"Bleeding: {damagePerSecond:0.#} damage per second for {BleedDurationSeconds:0.#} seconds.";
-                if (!Jotunn.Managers.ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(bleed, false)))
+                if (!ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(bleed, false)))
                 {
                     Logger.LogWarning($"Jotunn did not accept the bleed effect '{bleed.name}'; '{tier.PrefabName}' will not make targets bleed.");
                     return null;
@@ -550,7 +550,7 @@ namespace RidingCrop
                     Description = "Skill with the riding crop. The higher it is, the harder the crop hits.",
                     IncreaseStep = 1f,
                 };
-                _skillType = Jotunn.Managers.SkillManager.Instance.AddSkill(_skillConfig);
+                _skillType = SkillManager.Instance.AddSkill(_skillConfig);
                 Dbg($"Skill '{SkillName}' registered (id {(int)_skillType}).");
             }
             catch (Exception e)
@@ -857,7 +857,7 @@ namespace RidingCrop
 
             prefab.AddComponent<RidingCropSoundProbe>().Label = prefabName;
 
-            Jotunn.Managers.PrefabManager.Instance.AddPrefab(prefab);
+            PrefabManager.Instance.AddPrefab(prefab);
             Dbg($"Sound prefab '{prefabName}' created ({effects.Length} ZSFX, clip '{clip.name}', {clip.length:0.00}s).");
             return prefab;
         }
